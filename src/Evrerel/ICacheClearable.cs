@@ -1,0 +1,8 @@
+namespace Evrerel;
+
+public interface ICacheClearable
+{
+    void ResetCache();
+
+    void ClearCaches(params string[] keys);
+}

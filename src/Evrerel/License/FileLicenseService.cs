@@ -31,7 +31,7 @@ namespace Evrerel.License
         {
             ILicenseEntity licenseEntity = null;
             var path = Directory.GetCurrentDirectory();
-            var filePath = path + "\\License.json";
+            var filePath = Path.Combine(path, "License.json");
 
             if (File.Exists(filePath))
             {
@@ -65,7 +65,7 @@ namespace Evrerel.License
             TLicenseConfig txtlicense = new TLicenseConfig() { License = licenseKey, };
             var jsonString = JsonSerializer.Serialize(txtlicense);
             var path = Directory.GetCurrentDirectory();
-            path += "\\License.json";
+            path = Path.Combine(path, "License.json");
             var fs = File.Create(path); //创建写入文件 
             byte[] data = new UTF8Encoding().GetBytes(jsonString);
             fs.Write(data, 0, data.Length);

@@ -62,6 +62,7 @@ public class LicenseServiceTests
         Assert.Equal(LicenseStatus.Authorized, service.GetLicenseStatus("HR"));
         Assert.Equal("开发授权", service.CurrentLicense.Memo);
         Assert.Equal(new[] { "**" }, ((SystemLicense)service.CurrentLicense).LicensedFlowTypes);
+        Assert.Throws<ArgumentNullException>(() => service.GetLicenseStatus(null));
     }
 
     [Theory]
@@ -78,7 +79,6 @@ public class LicenseServiceTests
 
         Assert.Equal(expected, service.GetLicenseStatus("OLD"));
         Assert.Equal("OLD", service.CurrentLicense.SystemId);
-        Assert.Throws<ArgumentNullException>(() => service.GetLicenseStatus(null));
     }
 
     [Fact]

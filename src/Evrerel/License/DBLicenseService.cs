@@ -25,7 +25,7 @@ public sealed class DBLicenseService<TLicenseConfig> :
         // As in FileLicenseService, a read or parse error leaves the result null.
         try
         {
-            var config = Db.LicenseConfigs.FirstOrDefault(x => x.SystemId == systemCatalogId);
+            var config = FindConfig(systemCatalogId);
             return config is null ? null : ParseLicense(config.License);
         }
         catch
@@ -36,7 +36,7 @@ public sealed class DBLicenseService<TLicenseConfig> :
 
     protected override int SaveLicense(string systemCatalogId, string licenseKey)
     {
-        var config = Db.LicenseConfigs.FirstOrDefault(x => x.SystemId == systemCatalogId);
+        var config = FindConfig(systemCatalogId);
         if (config is null)
         {
             config = new TLicenseConfig() { SystemId = systemCatalogId };
@@ -46,4 +46,7 @@ public sealed class DBLicenseService<TLicenseConfig> :
         config.License = licenseKey;
         return Db.SaveChanges();
     }
+
+    private TLicenseConfig FindConfig(string systemCatalogId) =>
+        Db.LicenseConfigs.FirstOrDefault(x => x.SystemId == systemCatalogId);
 }

@@ -17,7 +17,7 @@ public abstract class AbstractLicenseService<TLicense, TLicenseConfig> : ILicens
     where TLicense : ILicenseEntity, new()
     where TLicenseConfig : class, ILicenseConfigEntity
 {
-    #region claer cache
+    #region Fields and constructor
 
     /// <summary>
     /// Static per closed generic type; every cache entry created by Load carries this token, so
@@ -110,7 +110,7 @@ public abstract class AbstractLicenseService<TLicense, TLicenseConfig> : ILicens
     {
         // 访问缓存, 如果没有则访问数据库
         var businessCacheKey = $"SYSTEM.LICENSE2.{systemCatalogId}";
-        var qry_CurrentLicense = Cache.GetOrCreate(businessCacheKey,
+        var cachedLicense = Cache.GetOrCreate(businessCacheKey,
             (entry) =>
             {
                 // 缓存满后 移除优先级低的, 同优先级的FIFO
@@ -142,7 +142,7 @@ public abstract class AbstractLicenseService<TLicense, TLicenseConfig> : ILicens
             });
 
         // Guards against a null value already sitting in the cache under this key.
-        CurrentLicense = qry_CurrentLicense ?? GenerateDefaultLicense(systemCatalogId);
+        CurrentLicense = cachedLicense ?? GenerateDefaultLicense(systemCatalogId);
     }
 
 
@@ -155,11 +155,11 @@ public abstract class AbstractLicenseService<TLicense, TLicenseConfig> : ILicens
     public int Save(string systemCatalogId, string licenseKey)
     {
         //保存授权信息
-        int flag = SaveLicense(systemCatalogId, licenseKey);
+        int savedCount = SaveLicense(systemCatalogId, licenseKey);
 
         // Reset only after saving, so the next Load reads the new key rather than the cached one.
         ResetCache();
-        return flag;
+        return savedCount;
     }
 
     /// <summary>
@@ -232,12 +232,12 @@ public abstract class AbstractLicenseService<TLicense, TLicenseConfig> : ILicens
             BufferDays = 15,
         };
 
-        var companys = new LicenseCompany[]
+        var companies = new LicenseCompany[]
         {
             new LicenseCompany { Code = "TEST", Name = "测试公司", ShortName = "测试" }
         };
 
-        entity.Company = JsonSerializer.Serialize(companys);
+        entity.Company = JsonSerializer.Serialize(companies);
         entity.Memo = "开发授权";
 
         return entity;
@@ -261,12 +261,12 @@ public abstract class AbstractLicenseService<TLicense, TLicenseConfig> : ILicens
             BufferDays = 15,
         };
 
-        var companys = new LicenseCompany[]
+        var companies = new LicenseCompany[]
         {
             new LicenseCompany { Code = "NO", Name = "测试公司", ShortName = "测试" }
         };
 
-        entity.Company = JsonSerializer.Serialize(companys);
+        entity.Company = JsonSerializer.Serialize(companies);
         entity.Memo = "未授权！如未购买请立即停止使用！如已购买请联系厂家更新授权。";
 
         return entity;

@@ -41,10 +41,10 @@ namespace Evrerel.License
                     // into the short-lived default licence.
                     try
                     {
-                        TLicenseConfig txtlicense = JsonSerializer.Deserialize<TLicenseConfig>(sr.BaseStream);
-                        if (txtlicense is not null)
+                        TLicenseConfig licenseConfig = JsonSerializer.Deserialize<TLicenseConfig>(sr.BaseStream);
+                        if (licenseConfig is not null)
                         {
-                            licenseEntity = ParseLicense(txtlicense.License);
+                            licenseEntity = ParseLicense(licenseConfig.License);
                         }
                     }
                     catch
@@ -62,8 +62,8 @@ namespace Evrerel.License
         /// </summary>
         protected override int SaveLicense(string systemCatalogId, string licenseKey)
         {
-            TLicenseConfig txtlicense = new TLicenseConfig() { License = licenseKey, };
-            var jsonString = JsonSerializer.Serialize(txtlicense);
+            TLicenseConfig licenseConfig = new TLicenseConfig() { License = licenseKey, };
+            var jsonString = JsonSerializer.Serialize(licenseConfig);
             var path = Directory.GetCurrentDirectory();
             path = Path.Combine(path, "License.json");
             var fs = File.Create(path); //创建写入文件 

@@ -51,23 +51,23 @@ public class SystemLicense : ILicenseEntity
     {
         get
         {
-            LicenseCompany[] companys = null;
+            LicenseCompany[] companies = null;
             try
             {
                 if (Company is not null)
                 {
-                    companys = System.Text.Json.JsonSerializer.Deserialize<LicenseCompany[]>(Company);
+                    companies = System.Text.Json.JsonSerializer.Deserialize<LicenseCompany[]>(Company);
                 }
             }
             catch (Exception ex)
             {
-                companys = new LicenseCompany[]
+                companies = new LicenseCompany[]
                 {
                     new() { Code = "ER", Name = ex.GetBaseException().Message, ShortName = "错误" }
                 };
             }
 
-            return companys;
+            return companies;
         }
     }
 

@@ -85,8 +85,7 @@ public static class DeviceIdHelper
                     return existing;
             }
 
-            var newId = Guid.NewGuid();
-            string newIdString = newId.ToString();
+            string newIdString = Guid.NewGuid().ToString();
 
             // 确保目录存在
             string directory = Path.GetDirectoryName(_fallbackIdPath);

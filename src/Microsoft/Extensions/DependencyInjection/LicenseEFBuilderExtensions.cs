@@ -1,6 +1,4 @@
 using Evrerel.License;
-using Evrerel;
-using System.Runtime;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace Microsoft.Extensions.DependencyInjection
